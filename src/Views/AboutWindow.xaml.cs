@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace LiveCursor.Views;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow()
+    {
+        InitializeComponent();
+    }
+
+    private void OnOk(object sender, RoutedEventArgs e) => Close();
+}
