@@ -51,7 +51,7 @@ public partial class MainWindow : Window
 
     private void UpdateStatus()
     {
-        TxtInputState.Text = _service.CurrentInputState == InputState.Chinese ? "中文" : "英文";
+        TxtInputState.Text = _service.CurrentInputState == LiveCursor.Interop.InputLanguageState.Chinese ? "中文" : "英文";
         TxtTextMode.Text = _service.IsInTextMode ? "是（IBEAM）" : "否";
         TxtRunningState.Text = _service.IsPaused ? "已暂停" : "运行中";
         TxtRunningState.Foreground = _service.IsPaused ? Brushes.Gray : Brushes.Green;
