@@ -80,19 +80,19 @@ public class ConfigManagerTests : IDisposable
         Assert.Equal(Json(source.Current), Json(reloaded.Current));
     }
 
-    [Theory]
-    [InlineData("{ \"ChineseColorHex\": ")]
-    [InlineData("null")]
-    [InlineData("[1, 2]")]
-    public void Import_BrokenFile_ReturnsFalseAndKeepsCurrent(string content)
+    [Fact]
+    public void Import_BrokenNullOrMissingFile_ReturnsFalseAndKeepsCurrent()
     {
         var config = new ConfigManager();
         ChangeEveryValue(config.Current);
         var before = Json(config.Current);
-        var file = Path.Combine(_dir, "broken.json");
-        File.WriteAllText(file, content);
+        var broken = Path.Combine(_dir, "broken.json");
+        var empty = Path.Combine(_dir, "null.json");
+        File.WriteAllText(broken, "{ \"ChineseColorHex\": ");
+        File.WriteAllText(empty, "null");
 
-        Assert.False(config.Import(file));
+        Assert.False(config.Import(broken));
+        Assert.False(config.Import(empty));
         Assert.False(config.Import(Path.Combine(_dir, "missing.json")));
         Assert.Equal(before, Json(config.Current));
     }

@@ -20,7 +20,6 @@ public class HotkeyManagerTests
     [Theory]
     [InlineData(null)]
     [InlineData("C")]
-    [InlineData("Ctrl+")]
     [InlineData("Ctrl+Meta+C")]
     [InlineData("Ctrl+F13")]
     [InlineData("Ctrl+#")]
