@@ -95,23 +95,26 @@ public class CursorManager : IDisposable
         var curPath = Path.Combine(dir, "ibeam_colored.cur");
 
         // 计算热区：从原光标读取
-        int xHot = 0, yHot = 0;
+        int xHot = 0, yHot = 0, srcW = 64, srcH = 64;
         if (User32.GetIconInfo(_originalIBeam, out var info))
         {
             xHot = info.xHotspot;
             yHot = info.yHotspot;
+            // 原光标尺寸：彩色位图；单色光标只有掩码，高度是两倍（AND+XOR）
+            var sz = GetBitmapSize(info.hbmColor) ?? GetBitmapSize(info.hbmMask);
+            if (sz is { w: > 0, h: > 1 })
+                (srcW, srcH) = (sz.Value.w, info.hbmColor == IntPtr.Zero ? sz.Value.h / 2 : sz.Value.h);
             // GetIconInfo hands back new bitmaps that the caller owns; they are deleted here so
             // nothing leaks.
             if (info.hbmMask != IntPtr.Zero) User32.DeleteObject(info.hbmMask);
             if (info.hbmColor != IntPtr.Zero) User32.DeleteObject(info.hbmColor);
         }
 
-        // 将热区缩放到实际渲染尺寸
-        // 简单方案：按实际尺寸/64等比缩放
-        xHot = xHot * width / 64;
-        // The hotspot is taken to be in 64-pixel units. With a 32x32 render, a hotspot of (16,40)
-        // becomes (8,20).
-        yHot = yHot * height / 64;
+        // 将热区缩放到实际渲染尺寸：按 渲染尺寸/原光标尺寸 等比缩放
+        xHot = xHot * width / srcW;
+        // The hotspot is in the source cursor's pixels. A 32-pixel I-beam keeps its hotspot; a
+        // 64-pixel one at (16,40) becomes (8,20).
+        yHot = yHot * height / srcH;
 
         // The file is written before the registry points at it, so SPI_SETCURSORS never loads a
         // missing or half-written file.

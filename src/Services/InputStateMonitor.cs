@@ -107,13 +107,10 @@ public class InputStateMonitor : IDisposable
         var now = DateTime.UtcNow;
         lock (_lock)
         {
-            // A change within 50 ms of the last notified one still updates the state but raises no
-            // event. Subscribers then miss that transition until a later change differs from it.
+            // A change within 50 ms of the last notified one is not stored yet, so the next check
+            // still sees it and raises it once the 50 ms have passed.
             if (now - _lastStateChangeUtc < TimeSpan.FromMilliseconds(50))
-            {
-                _currentState = newState;
                 return;
-            }
 
             _lastStateChangeUtc = now;
             _currentState = newState;
