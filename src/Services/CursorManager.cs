@@ -355,7 +355,7 @@ public class CursorManager : IDisposable
             bi.bmiHeader.biBitCount = 32;
             bi.bmiHeader.biCompression = 0;
 
-            var hbmColor = User32.CreateDIBSection(IntPtr.Zero, ref bi, 0, out var bits, IntPtr.Zero, 0);
+            var hbmColor = User32.CreateDIBSection(IntPtr.Zero, ref bi, User32.DIB_RGB_COLORS, out var bits, IntPtr.Zero, 0);
             if (hbmColor == IntPtr.Zero) return IntPtr.Zero;
 
             // Assumes pixels holds exactly width*height*4 bytes, the size of the DIB section.

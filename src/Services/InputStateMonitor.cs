@@ -243,7 +243,7 @@ public class InputStateMonitor : IDisposable
 
                 // Bit 0x01 is IME_CMODE_NATIVE and bit 0x02 is IME_CMODE_KATAKANA; the log labels
                 // the second bit "English".
-                bool ctrlNative = (ctrlConv & 0x01) != 0;
+                bool ctrlNative = (ctrlConv & Imm32.IME_CMODE_NATIVE) != 0;
                 bool ctrlEng = (ctrlConv & 0x02) != 0;
 
                 string line = $"[{cycle:D3}] {DateTime.Now:HH:mm:ss.fff} " +
