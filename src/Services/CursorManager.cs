@@ -570,7 +570,7 @@ public class CursorManager : IDisposable
         if (arrowHCursor != IntPtr.Zero)
         {
             // 读箭头像素 → 染色 → 创建光标 → 替换箭头
-            var arrowPixels = CursorManager.RenderCursorPixels(arrowHCursor);
+            var arrowPixels = RenderCursorPixels(arrowHCursor);
             if (arrowPixels != null)
             {
                 var (w, h, arrowBgra) = arrowPixels.Value;
@@ -590,7 +590,7 @@ public class CursorManager : IDisposable
         Log($"[3] 箭头染色(诊断指示) 返回={arrowOk}");
 
         // 5. 读回当前系统IBEAM（看染色是否真的替换进去了）
-        var readBack = CursorManager.RenderCursorPixels(User32.LoadCursor(IntPtr.Zero, User32.IDC_IBEAM));
+        var readBack = RenderCursorPixels(User32.LoadCursor(IntPtr.Zero, User32.IDC_IBEAM));
         if (readBack != null)
         {
             var (w2, h2, b2) = readBack.Value;
@@ -623,7 +623,7 @@ public class CursorManager : IDisposable
             // Reloads the saved arrow handle through a copy, since SetSystemCursor takes over what
             // it is given.
             if (User32.SetSystemCursor(copy, User32.OCR_NORMAL))
-                Log($"[6] 箭头已恢复默认");
+                Log("[6] 箭头已恢复默认");
         }
         Log($"[6] IBEAM已恢复 返回={restored}");
     }

@@ -135,7 +135,7 @@ public partial class ColorPickerDialog : Window
 
         // Only the edited box has to parse. Empty or out-of-range text (e.g. "300") is ignored, so
         // the user can keep typing.
-        if (!byte.TryParse(((TextBox)sender).Text, out var _))
+        if (!byte.TryParse(((TextBox)sender).Text, out _))
         {
             return;
         }
